@@ -125,12 +125,8 @@ namespace wxbackup
         static Dictionary<string, object> parseAccountSetting(string file)
         {
             Dictionary<string, object> info = new Dictionary<string, object>();
-            if (file.Length == 0)
-            {
-                return info;
-            }
             // Uses the static targetDir, so setTargetDir must be called before getAllAccount.
-            string filePath = getFilePath(targetDir, file);
+            string filePath = file.Length == 0 ? "" : getFilePath(targetDir, file);
             if (File.Exists(filePath))
             {
                 FileStream fs = new FileStream(filePath, FileMode.Open);
