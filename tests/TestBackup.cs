@@ -20,6 +20,7 @@ namespace wxbackup.Tests
         public const string Group = "123@chatroom";
         public string dir = Path.Combine(Path.GetTempPath(), "wxbackup-" + Guid.NewGuid().ToString("N"));
         public string output;
+        public string mm;
 
         public TestBackup()
         {
@@ -113,7 +114,7 @@ namespace wxbackup.Tests
             addContact(contacts, Group, record("Team"), "");
             b.addDb("Documents/" + Account + "/session/session.db", "CREATE TABLE SessionAbstract (usrName TEXT, CreateTime INTEGER)",
                 "INSERT INTO SessionAbstract VALUES ('alice', 3), ('bob', 2), ('" + Group + "', 1), ('stranger', 0)");
-            string mm = b.addDb("Documents/" + Account + "/DB/MM.sqlite");
+            string mm = b.mm = b.addDb("Documents/" + Account + "/DB/MM.sqlite");
             addMessage(mm, "alice", 1, 1001, 100, "hi\u2028there", 1, 0);
             addMessage(mm, "alice", 2, 1002, 101, "<img/>", 3, 1);
             addMessage(mm, "alice", 3, 1003, 102, "<voicemsg voicelength=\"1000\"/>", 34, 1);
