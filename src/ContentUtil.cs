@@ -129,8 +129,11 @@ namespace wxbackup
             string filePath = file.Length == 0 ? "" : getFilePath(targetDir, file);
             if (File.Exists(filePath))
             {
-                FileStream fs = new FileStream(filePath, FileMode.Open);
-                PList p = PList.Load(fs);
+                PList p;
+                using (FileStream fs = new FileStream(filePath, FileMode.Open))
+                {
+                    p = PList.Load(fs);
+                }
                 DictionaryNode node = p as DictionaryNode;
                 ArrayNode objs = node["$objects"] as ArrayNode;
                 // Reads the account id and display name from fixed positions 2 and 3 of the
@@ -161,7 +164,6 @@ namespace wxbackup
                         info["head"] = "";
                     }
                 }
-                fs.Close();
             }
             // Every key is filled with an empty string, so callers can read wxid, name and head
             // without checking for them.
@@ -193,9 +195,8 @@ namespace wxbackup
             {
                 string userName = reader["userName"].ToString();
                 byte[] bs = reader["dbContactRemark"] as byte[];
-                // Encoding.UTF8.GetString throws on null, so this code needs every Friend row to
-                // carry a dbContactRemark blob, and a dbContactHeadImage blob for the same reason.
-                string dbContactRemark = Encoding.UTF8.GetString(bs);
+                // A NULL dbContactRemark or dbContactHeadImage is read as an empty string.
+                string dbContactRemark = Encoding.UTF8.GetString(bs ?? new byte[0]);
                 char[] cArray = dbContactRemark.ToCharArray();
                 // A remark stored as a serialized record starts with '\n' and a length character.
                 // Characters from index 2 are then kept until the first character in the range
@@ -215,7 +216,7 @@ namespace wxbackup
                     dbContactRemark = stringBuilder.ToString();
                 }
                 byte[] bs2 = reader["dbContactHeadImage"] as byte[];
-                string dbContactHeadImage = Encoding.UTF8.GetString(bs2);
+                string dbContactHeadImage = Encoding.UTF8.GetString(bs2 ?? new byte[0]);
                 // The URL is cut from the first "http" up to a 0x1A separator. A value that starts
                 // with "http" at index 0 fails the > 0 test and is kept as it is.
                 if (dbContactHeadImage.IndexOf("http") > 0)
@@ -297,10 +298,12 @@ namespace wxbackup
                             Dictionary<string, object> item = new Dictionary<string, object>();
                             item["count"] = count;
                             item["file"] = dbfile;
-                            // A later database overwrites an earlier one for the same user, so
-                            // each user ends up mapped to the last file in key order that has the
-                            // table, even with a count of 0.
-                            results[user] = item;
+                            // Where several databases hold the user's table, the one with the most
+                            // rows is kept; on a tie the earlier file in key order stays.
+                            if (!results.ContainsKey(user) || count > (int)(results[user] as Dictionary<string, object>)["count"])
+                            {
+                                results[user] = item;
+                            }
                         }
                     }
                     catch (Exception e)
@@ -630,6 +633,7 @@ namespace wxbackup
                 // Both tools run one after another and this method blocks until each exits. The
                 // PCM file has to be complete before ffmpeg reads it.
                 process.WaitForExit();
+                process.Close();
                 bool usefile = false;
                 // If the decoder wrote no PCM file, the original .aud file goes straight to ffmpeg
                 // with format probing instead of the raw PCM flags. Only a PCM file that was
@@ -656,6 +660,7 @@ namespace wxbackup
                 Process ffprocess = new Process() { StartInfo = ffinfo };
                 ffprocess.Start();
                 ffprocess.WaitForExit();
+                ffprocess.Close();
             }
             // Always returns the relative MP3 name, even when the source clip was absent or a
             // conversion failed.
@@ -786,8 +791,12 @@ namespace wxbackup
         public static void setDstDir(string dir)
         {
             // The output folder is named "<remark>_<user>". If the remark contains characters that
-            // are invalid in a path, Path.Combine throws and the folder falls back to "_<user>".
+            // are invalid in a file name, the folder falls back to "_<user>".
             string name = contactName + "_" + contact;
+            if (name.IndexOfAny(Path.GetInvalidFileNameChars()) > -1)
+            {
+                name = "_" + contact;
+            }
             try
             {
                 dstDir = Path.Combine(dir, name);

@@ -17,6 +17,7 @@ namespace wxbackup.Tests
             TestBackup.exec(db, TestBackup.contactTable);
             TestBackup.addContact(db, "a", TestBackup.record("Alice"), "\x0A\x05http://head.example/a\x1Arest");
             TestBackup.addContact(db, "b", Encoding.UTF8.GetBytes("Bobby"), "http://head.example/b\x1Arest");
+            TestBackup.addContact(db, "c", TestBackup.record("A/B"), "");
 
             var contacts = ContentUtil.getAllContact(db);
             Assert.Equal("Alice", contacts[0]["dbContactRemark"]);
@@ -27,6 +28,10 @@ namespace wxbackup.Tests
             ContentUtil.setContact("a");
             ContentUtil.setDstDir("out");
             Assert.Equal(Path.Combine("out", "Alice_a"), ContentUtil.getDstDir());
+            // A remark that cannot be a folder name falls back to "_<user>".
+            ContentUtil.setContact("c");
+            ContentUtil.setDstDir("out");
+            Assert.Equal(Path.Combine("out", "_c"), ContentUtil.getDstDir());
         }
 
         [Fact]
@@ -38,6 +43,7 @@ namespace wxbackup.Tests
             TestBackup.addMessage(mm, "alice", 1, 1, 100, "a", 1, 0);
             TestBackup.addMessage(mm, "alice", 2, 2, 101, "b", 1, 0);
             TestBackup.addMessage(message1, "bob", 1, 3, 100, "c", 1, 0);
+            TestBackup.addMessage(message1, "alice", 9, 9, 90, "stray", 1, 0);
             var files = new Dictionary<string, string>();
             files["MM.sqlite"] = Path.GetFileName(mm);
             files["message_1.sqlite"] = Path.GetFileName(message1);
