@@ -10,8 +10,6 @@ using System.Data.SQLite;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Diagnostics;
-using System.Runtime.InteropServices;
-using System.Runtime.CompilerServices;
 
 namespace wxbackup
 {
@@ -42,7 +40,7 @@ namespace wxbackup
             {
                 string fileID = reader["fileID"].ToString();
                 string relativePath = reader["relativePath"].ToString();
-                if (relativePath.Length > ("Documents").Length)
+                if (relativePath.Length > "Documents".Length)
                 {
                     string[] ses = relativePath.Split('/');
                     // Only paths of the form Documents/<account>/... are kept. The second segment
@@ -263,8 +261,6 @@ namespace wxbackup
         public static Dictionary<string, object> getAllSessionCount(List<string> sessions, string path, Dictionary<string, string> files)
         {
             Dictionary<string, object> results = new Dictionary<string, object>();
-            List<int> counts = new List<int>();
-
             var filearr = files.Keys.ToArray();
             // Every message database is opened and queried for every session. A database that
             // lacks a session's table throws inside the try, and that session is skipped for this
@@ -313,7 +309,6 @@ namespace wxbackup
                     finally
                     {
                         Console.WriteLine(user + " / " + tablename);
-                        counts.Add(count);
                         if (reader != null)
                         {
                             reader.Close();
@@ -418,11 +413,10 @@ namespace wxbackup
                 string data = File.ReadAllText(jsPath);
                 // The file is expected to be JavaScript in the form "var data = {...}". The prefix
                 // is stripped and the rest is parsed as JSON with a "message" array.
-                if (data.Length > ("var data = ").Length)
+                if (data.Length > "var data = ".Length)
                 {
-                    data = data.Substring(("var data = ").Length);
+                    data = data.Substring("var data = ".Length);
 
-                    var jsonReader = new JsonTextReader(new StringReader(data));
                     Dictionary<string, object> list = JsonConvert.DeserializeObject<Dictionary<string, object>>(data);
                     JArray msgs = list["message"] as JArray;
                     if (msgs.Count > 0)
@@ -444,11 +438,10 @@ namespace wxbackup
             if (File.Exists(jsPath))
             {
                 string data = File.ReadAllText(jsPath);
-                if (data.Length > ("var data = ").Length)
+                if (data.Length > "var data = ".Length)
                 {
-                    data = data.Substring(("var data = ").Length);
+                    data = data.Substring("var data = ".Length);
 
-                    var jsonReader = new JsonTextReader(new StringReader(data));
                     Dictionary<string, object> list = JsonConvert.DeserializeObject<Dictionary<string, object>>(data);
                     JArray msgs = list["message"] as JArray;
                     for (var i = 0; i < msgs.Count; i++)
@@ -836,11 +829,10 @@ namespace wxbackup
 
         public static string getMD5(string str)
         {
-            MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider(); //using System.Security.Cryptography;
+            MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider();
             // Produces 32 lowercase hex digits without separators, as the table and folder names
             // require.
-            string ret = BitConverter.ToString(md5.ComputeHash(Encoding.UTF8.GetBytes(str))).Replace("-", "").ToLower();
-            return ret;
+            return BitConverter.ToString(md5.ComputeHash(Encoding.UTF8.GetBytes(str))).Replace("-", "").ToLower();
         }
     }
 }
