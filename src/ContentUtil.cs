@@ -42,12 +42,12 @@ namespace wxbackup
                 string relativePath = reader["relativePath"].ToString();
                 if (relativePath.Length > "Documents".Length)
                 {
-                    string[] ses = relativePath.Split('/');
+                    string[] segments = relativePath.Split('/');
                     // Only paths of the form Documents/<account>/... are kept. The second segment
                     // is the account folder, and the all-zero folder name is skipped.
-                    if (ses.Length > 2 && ses[0] == "Documents" && ses[1] != "00000000000000000000000000000000")
+                    if (segments.Length > 2 && segments[0] == "Documents" && segments[1] != "00000000000000000000000000000000")
                     {
-                        string account = ses[1];
+                        string account = segments[1];
                         Dictionary<string, object> account_dict = null;
                         if (!accounts.ContainsKey(account))
                         {
@@ -73,27 +73,27 @@ namespace wxbackup
                         // The pattern "message_%.sqlite" can match a database's companion files
                         // too. Any last segment containing "message_" is stored, so those entries
                         // end up in the message dictionary as well.
-                        if (ses[ses.Length - 1] == "WCDB_Contact.sqlite")
+                        if (segments[segments.Length - 1] == "WCDB_Contact.sqlite")
                         {
                             account_dict["contact"] = fileID;
                         }
-                        else if (ses[ses.Length - 1].Contains("message_"))
+                        else if (segments[segments.Length - 1].Contains("message_"))
                         {
                             string filename = Path.GetFileName(relativePath);
                             msg_dict[filename] = fileID;
                             account_dict["message"] = msg_dict;
                         }
-                        else if (ses[ses.Length - 1] == "MM.sqlite")
+                        else if (segments[segments.Length - 1] == "MM.sqlite")
                         {
                             string filename = Path.GetFileName(relativePath);
                             msg_dict[filename] = fileID;
                             account_dict["message"] = msg_dict;
                         }
-                        else if (ses[ses.Length - 1] == "mmsetting.archive")
+                        else if (segments[segments.Length - 1] == "mmsetting.archive")
                         {
                             account_dict["setting"] = fileID;
                         }
-                        else if (ses[ses.Length - 1] == "session.db")
+                        else if (segments[segments.Length - 1] == "session.db")
                         {
                             account_dict["session"] = fileID;
                         }
@@ -546,10 +546,10 @@ namespace wxbackup
                 if (idx > -1)
                 {
                     var substr = Message.Substring(idx + voicestr.Length);
-                    var idexquot = substr.IndexOf("\"");
-                    if (idexquot > -1)
+                    var idxquot = substr.IndexOf("\"");
+                    if (idxquot > -1)
                     {
-                        var num = int.Parse(substr.Substring(0, idexquot));
+                        var num = int.Parse(substr.Substring(0, idxquot));
                         if (num > 0)
                         {
                             // Rounds voicelength up to whole seconds, so 1 gives 1, 1000 gives 1
@@ -608,11 +608,11 @@ namespace wxbackup
 
         private static string getAudio(string user, int localID, long remoteID)
         {
-            string imagepath = string.Format("Documents/{0}/Audio/{1}/{2}.aud", accountDir, getMD5(user), localID);
+            string audiopath = string.Format("Documents/{0}/Audio/{1}/{2}.aud", accountDir, getMD5(user), localID);
             string newfile = string.Format(@"audio\{0:D}", remoteID);
-            if (accountFiles.ContainsKey(imagepath))
+            if (accountFiles.ContainsKey(audiopath))
             {
-                string fileID = accountFiles[imagepath];
+                string fileID = accountFiles[audiopath];
                 string oldfile = getFilePath(targetDir, fileID);
                 string dstfile = Path.Combine(dstDir, newfile);
                 FileUtil.prepareDir(dstfile);
@@ -667,11 +667,11 @@ namespace wxbackup
 
         private static string getVideo(string user, int localID, long remoteID)
         {
-            string imagepath = string.Format("Documents/{0}/Video/{1}/{2}.mp4", accountDir, getMD5(user), localID);
+            string videopath = string.Format("Documents/{0}/Video/{1}/{2}.mp4", accountDir, getMD5(user), localID);
             string newfile = string.Format(@"video\{0:D}.mp4", remoteID);
-            if (accountFiles.ContainsKey(imagepath))
+            if (accountFiles.ContainsKey(videopath))
             {
-                string fileID = accountFiles[imagepath];
+                string fileID = accountFiles[videopath];
                 string oldfile = getFilePath(targetDir, fileID);
                 string dstfile = Path.Combine(dstDir, newfile);
                 FileUtil.copyFile(oldfile, dstfile);
@@ -682,11 +682,11 @@ namespace wxbackup
         private static string getShortVideo(string user, int localID, long remoteID)
         {
             // Short videos use the same Video folder and naming as regular videos.
-            string imagepath = string.Format("Documents/{0}/Video/{1}/{2}.mp4", accountDir, getMD5(user), localID);
+            string videopath = string.Format("Documents/{0}/Video/{1}/{2}.mp4", accountDir, getMD5(user), localID);
             string newfile = string.Format(@"video\{0:D}.mp4", remoteID);
-            if (accountFiles.ContainsKey(imagepath))
+            if (accountFiles.ContainsKey(videopath))
             {
-                string fileID = accountFiles[imagepath];
+                string fileID = accountFiles[videopath];
                 string oldfile = getFilePath(targetDir, fileID);
                 string dstfile = Path.Combine(dstDir, newfile);
                 FileUtil.copyFile(oldfile, dstfile);
@@ -775,10 +775,10 @@ namespace wxbackup
             // Throws if user is not among the contacts loaded by setContacts.
             contactName = contacts[user]["dbContactRemark"] as string;
         }
-        private static string scrDir = "";
+        private static string srcDir = "";
         public static void setSrcDir(string dir)
         {
-            scrDir = dir;
+            srcDir = dir;
         }
         private static string dstDir = "";
         public static void setDstDir(string dir)
