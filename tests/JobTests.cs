@@ -57,7 +57,7 @@ namespace wxbackup.Tests
             Assert.Equal("hi all", group[0]["m_nsContent"]);
             Assert.Single(b.messages("Bobby_bob"));
 
-            TestBackup.addMessage(b.mm, "bob", 2, 2002, 201, "again", 1, 0);
+            TestBackup.addMessage(b.mm, "bob", 2, 2002, 201, "again", ContentUtil.MediaDownloadTypeText, 0);
             Assert.Equal(0, b.run());
             var bob = b.messages("Bobby_bob");
             Assert.Equal(new[] { "hello bob", "again" }, bob.Select(m => (string)m["m_nsContent"]));

@@ -40,10 +40,10 @@ namespace wxbackup.Tests
             var b = new TestBackup();
             string mm = b.addDb("Documents/x/DB/MM.sqlite");
             string message1 = b.addDb("Documents/x/DB/message_1.sqlite");
-            TestBackup.addMessage(mm, "alice", 1, 1, 100, "a", 1, 0);
-            TestBackup.addMessage(mm, "alice", 2, 2, 101, "b", 1, 0);
-            TestBackup.addMessage(message1, "bob", 1, 3, 100, "c", 1, 0);
-            TestBackup.addMessage(message1, "alice", 9, 9, 90, "stray", 1, 0);
+            TestBackup.addMessage(mm, "alice", 1, 1, 100, "a", ContentUtil.MediaDownloadTypeText, 0);
+            TestBackup.addMessage(mm, "alice", 2, 2, 101, "b", ContentUtil.MediaDownloadTypeText, 0);
+            TestBackup.addMessage(message1, "bob", 1, 3, 100, "c", ContentUtil.MediaDownloadTypeText, 0);
+            TestBackup.addMessage(message1, "alice", 9, 9, 90, "stray", ContentUtil.MediaDownloadTypeText, 0);
             var files = new Dictionary<string, string>();
             files["MM.sqlite"] = Path.GetFileName(mm);
             files["message_1.sqlite"] = Path.GetFileName(message1);
@@ -65,7 +65,7 @@ namespace wxbackup.Tests
             string db = Path.Combine(b.dir, "MM.sqlite");
             for (int i = 0; i < 3; i++)
             {
-                TestBackup.addMessage(db, "alice", i, i, 100 + i, "m" + i, 1, 0);
+                TestBackup.addMessage(db, "alice", i, i, 100 + i, "m" + i, ContentUtil.MediaDownloadTypeText, 0);
             }
             ContentUtil.setDbFile(db);
 
@@ -93,19 +93,19 @@ namespace wxbackup.Tests
             account["wxid"] = "me";
             ContentUtil.setAccount(account);
 
-            var sent = parse("alice", "a\u2028b\u2029c", 1, 0);
+            var sent = parse("alice", "a\u2028b\u2029c", ContentUtil.MediaDownloadTypeText, 0);
             Assert.Equal("me", sent["m_nsFromUsr"]);
             Assert.Equal("alice", sent["m_nsToUsr"]);
             Assert.Equal("a b c", sent["m_nsContent"]);
-            var received = parse("alice", "wxid_x:\nhi", 1, 1);
+            var received = parse("alice", "wxid_x:\nhi", ContentUtil.MediaDownloadTypeText, 1);
             Assert.Equal("alice", received["m_nsFromUsr"]);
             Assert.Equal("me", received["m_nsToUsr"]);
             Assert.Equal("wxid_x:\nhi", received["m_nsContent"]);
 
-            var group = parse(TestBackup.Group, "wxid_x:\nhi", 1, 1);
+            var group = parse(TestBackup.Group, "wxid_x:\nhi", ContentUtil.MediaDownloadTypeText, 1);
             Assert.Equal("wxid_x", group["m_nsRealChatUsr"]);
             Assert.Equal("hi", group["m_nsContent"]);
-            var leadingNewline = parse(TestBackup.Group, "\nhi", 1, 1);
+            var leadingNewline = parse(TestBackup.Group, "\nhi", ContentUtil.MediaDownloadTypeText, 1);
             Assert.Equal("", leadingNewline["m_nsRealChatUsr"]);
             Assert.Equal("\nhi", leadingNewline["m_nsContent"]);
         }

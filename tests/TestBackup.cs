@@ -115,15 +115,15 @@ namespace wxbackup.Tests
             b.addDb("Documents/" + Account + "/session/session.db", "CREATE TABLE SessionAbstract (usrName TEXT, CreateTime INTEGER)",
                 "INSERT INTO SessionAbstract VALUES ('alice', 3), ('bob', 2), ('" + Group + "', 1), ('stranger', 0)");
             string mm = b.mm = b.addDb("Documents/" + Account + "/DB/MM.sqlite");
-            addMessage(mm, "alice", 1, 1001, 100, "hi\u2028there", 1, 0);
-            addMessage(mm, "alice", 2, 1002, 101, "<img/>", 3, 1);
-            addMessage(mm, "alice", 3, 1003, 102, "<voicemsg voicelength=\"1000\"/>", 34, 1);
-            addMessage(mm, "alice", 4, 1004, 103, "<video/>", 43, 0);
-            addMessage(mm, "alice", 5, 1005, 104, "<img/>", 3, 1);
-            addMessage(mm, "bob", 1, 2001, 200, "hello bob", 1, 1);
+            addMessage(mm, "alice", 1, 1001, 100, "hi\u2028there", ContentUtil.MediaDownloadTypeText, 0);
+            addMessage(mm, "alice", 2, 1002, 101, "<img/>", ContentUtil.MediaDownloadTypeImage, 1);
+            addMessage(mm, "alice", 3, 1003, 102, "<voicemsg voicelength=\"1000\"/>", ContentUtil.MediaDownloadTypeAudio, 1);
+            addMessage(mm, "alice", 4, 1004, 103, "<video/>", ContentUtil.MediaDownloadTypeVideo, 0);
+            addMessage(mm, "alice", 5, 1005, 104, "<img/>", ContentUtil.MediaDownloadTypeImage, 1);
+            addMessage(mm, "bob", 1, 2001, 200, "hello bob", ContentUtil.MediaDownloadTypeText, 1);
             string message1 = b.addDb("Documents/" + Account + "/DB/message_1.sqlite");
-            addMessage(message1, Group, 1, 3001, 300, "wxid_x:\nhi all", 1, 1);
-            addMessage(message1, Group, 2, 3002, 301, "<sv/>", 62, 1);
+            addMessage(message1, Group, 1, 3001, 300, "wxid_x:\nhi all", ContentUtil.MediaDownloadTypeText, 1);
+            addMessage(message1, Group, 2, 3002, 301, "<sv/>", ContentUtil.MediaDownloadTypeShortVideo, 1);
             b.addFile(b.media("alice", "2.pic"), Encoding.ASCII.GetBytes("IMAGE"));
             b.addFile(b.media("alice", "2.pic_thum"), Encoding.ASCII.GetBytes("THUMB"));
             b.addFile(b.media("alice", "3.aud"), File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "voice-1s.aud")));
